@@ -1,0 +1,23 @@
+using Obledor.PEG.Rules;
+using Obledor.PEG.Parser;
+
+namespace Obledor.PEG;
+
+public interface IRuleSetWithTokenizer
+{
+    Tokenizer Tokenizer { get; }
+}
+
+/// <summary>
+/// A named grammar. TryParse reports success through its return value and fills the error list when
+/// parsing fails.
+/// </summary>
+public interface IRuleSet<TOutputDocument, TInputNode>
+{
+    Dictionary<string, NamedRule<TOutputDocument, TInputNode>> Rules { get; }
+
+    bool TryParse(
+        ICursor<TInputNode> cursor,
+        out TOutputDocument ast,
+        out ErrorMessageList<TInputNode> errorMessages);
+}
