@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Obledor.PEG.Rules;
 using Obledor.PEG.Parser;
 
@@ -6,6 +7,10 @@ namespace Obledor.PEG;
 public interface IRuleSetWithTokenizer
 {
     Tokenizer Tokenizer { get; }
+}
+
+public interface ITokenXRuleSet : IRuleSet<XElement, Token>, IRuleSetWithTokenizer
+{
 }
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Obledor.PEG.Rules;
-using Obledor.Utils;
+using Obledor.PEG.Utils;
 
 namespace Obledor.PEG.Grammars
 {
@@ -16,7 +16,7 @@ namespace Obledor.PEG.Grammars
         /// Escaped quotes such as \" stay inside the token, and the surrounding quotes are stripped
         /// before the literal is used.
         /// </summary>
-        private static readonly TokenType QuotedString = TokenType.FromPattern(@"""[^""\\]*(?:\\.[^""\\]*)*""", "QuotedString", false, TokenType.ProcessRemoveQuotes);
+        private static readonly TokenType QuotedString = TokenType.FromPattern(@"""[^""\\]*(?:\\.[^""\\]*)*""", "QuotedString", false, processor: TokenTypeFactory.ProcessRemoveQuotes);
         /// <summary>
         /// The lookahead admits a lone 0 or a nonzero first digit, so "012" never matches from its
         /// start. There is no minus sign, so negative numbers do not tokenize.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Obledor.PEG.Rules;
-using Obledor.Utils;
+using Obledor.PEG.Utils;
 
 namespace Obledor.PEG.Grammars
 {
@@ -24,7 +24,7 @@ namespace Obledor.PEG.Grammars
         /// become attribute names. Digits are not allowed in attribute names.
         /// </summary>
         public static readonly TokenType AttributeName = TokenType.FromPattern(@"[a-zA-Z][a-zA-Z_\-]*(?=\=(""|{{))");
-        public static readonly TokenType QuotedString = TokenType.FromPattern(@"""[^""\\]*(?:\\.[^""\\]*)*""", "QuotedString", false, TokenType.ProcessRemoveQuotes);
+        public static readonly TokenType QuotedString = TokenType.FromPattern(@"""[^""\\]*(?:\\.[^""\\]*)*""", "QuotedString", false, processor: TokenTypeFactory.ProcessRemoveQuotes);
         /// <summary>
         /// The lazy match stops right before the next &lt;, {{ or }}. Text at the very end of the
         /// input, with nothing after it, does not match.

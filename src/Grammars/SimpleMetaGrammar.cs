@@ -320,7 +320,7 @@ namespace Obledor.PEG.Grammars
             var ext = Path.GetExtension(filename);
             filename = Path.GetFileNameWithoutExtension(filename);
             if (ext == ".gsx" || string.IsNullOrEmpty(ext)) {
-                var xml = loader.Load(filename+".gsx") ?? loader.Load(filename+".xml");
+                var xml = loader.LoadAsync(filename+".gsx").GetAwaiter().GetResult() ?? loader.LoadAsync(filename+".xml").GetAwaiter().GetResult();
                 if (xml != null) {
                     var grammar = XElement.Parse(xml, LoadOptions.SetLineInfo);
                     // A loaded XML file whose root element is not "grammar" is rejected. It is not
@@ -329,7 +329,7 @@ namespace Obledor.PEG.Grammars
                 }
             }
             if (ext == ".gs" || string.IsNullOrEmpty(ext)) {
-                var input = loader.Load(filename+".gs");
+                var input = loader.LoadAsync(filename+".gs").GetAwaiter().GetResult();
                 if (input != null) {
                     // The .gs source is parsed with this same instance, so the nested parse shares
                     // Hack with the outer one and clears the same memo tables.

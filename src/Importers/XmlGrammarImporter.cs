@@ -202,7 +202,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 				tokenName, 
 				skip,
 				ignoreCase,
-				escapeRegex: true,
+				multiline: true,
 				processor
 			);
 		}
@@ -340,7 +340,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 						"content()"             => result.Content,
 						"name()"                => result.Name,
 						null                    => result.Value,
-						_ => throw new XmlGrammarImportException("Unhandled bind-value operation: "+ operation, null),
+						_ => throw new XmlGrammarImportException("Unhandled bind-value operation: "+ operation, (XElement)null),
 					};
 					
 				}
@@ -644,7 +644,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 				var nodeType = op.Token?.Literal ?? op.Element?.Name.LocalName ?? op.Collection?.FirstOrDefault()?.Token?.Literal ?? op.Collection?.FirstOrDefault()?.Element?.Name.LocalName;
 				if(nodeType == null)
 				{
-					throw new XmlGrammarImportException("leftassociativerange operation can't be null", null);
+					throw new XmlGrammarImportException("leftassociativerange operation can't be null", (XElement)null);
 				}
 				
 				var node = new XElement(
@@ -767,7 +767,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		}
 		else
 		{
-			throw new XmlGrammarImportException("Unhandled terminal type: "+ cursorType.Name, null);
+			throw new XmlGrammarImportException("Unhandled terminal type: "+ cursorType.Name, (XElement)null);
 		}
 	}
 	

@@ -19,7 +19,7 @@ public static class XmlGrammarImporterExtensions
     {
         // Each call builds a fresh text cursor over the importer's token types with no parse
         // state, so nothing carries over between parses.
-        return importer.Rule.Parse(new TextTokenCursor(input, importer.TokenTypes, parseState: null));
+        return importer.Rule.Parse(new TextTokenCursor(input, importer.TokenTypes, state: null));
     }
 
     /// <summary>
@@ -53,6 +53,6 @@ public static class XmlGrammarImporterExtensions
         XDocument input)
     {
         // Parsing starts at the root element; a document without a root passes null to the cursor.
-        return importer.Rule.Parse(new XNodeCursor(input.Root, parseState: null));
+        return importer.Rule.Parse(new XNodeCursor(input.Root, state: null));
     }
 }

@@ -7,8 +7,10 @@ namespace Obledor.PEG.Rules
         public IRule<T, TCursor> Rule;
         public bool Memoize;
         public bool IsErrorBoundary;
+        public bool BypassAstNode;
+        public static readonly Dictionary<int, IResult<T, TCursor>> Memos = new();
 
-        public NamedRule(IRule<T, TCursor> rule = null, string name = null, string expectations = null, bool memoize = false, bool isErrorBoundary = false)
+        public NamedRule(IRule<T, TCursor> rule = null, string name = null, string expectations = null, bool memoize = false, bool isErrorBoundary = false, bool bypassAstNode = false)
         {
             Rule = rule;
             // An unnamed rule gets a random name, so its memo entries can never collide with
@@ -17,6 +19,7 @@ namespace Obledor.PEG.Rules
             Expectations = expectations;
             Memoize = memoize;
             IsErrorBoundary = isErrorBoundary; 
+            BypassAstNode = bypassAstNode;
         }
 
         public IResult<T, TCursor> Parse(ICursor<TCursor> cursor)

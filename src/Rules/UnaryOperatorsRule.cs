@@ -59,10 +59,10 @@ namespace Obledor.PEG.Rules
 			// dev error
 			if (TerminalRule == null || Factory == null)
             {
-				throw new Exceptions.ParserException("BinaryOperatorHierachy missing a terminal rule or factory method.");
+				throw new ParserException("BinaryOperatorHierachy missing a terminal rule or factory method.");
             }
 
-			Debug.DebuggerHelper.Visit();
+			DebuggerHelper.Visit();
 
 			// parseResult = default value
 			T parseResult = default;

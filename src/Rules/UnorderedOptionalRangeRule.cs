@@ -15,7 +15,7 @@ namespace Obledor.PEG.Rules
 
 		public IResult<List<T>, TCursor> Parse(ICursor<TCursor> cursor)
 		{
-			Debug.DebuggerHelper.Visit();
+			DebuggerHelper.Visit();
 
 			ICursor<TCursor> initialCursor = cursor.Clone();
 
