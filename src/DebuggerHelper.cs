@@ -56,9 +56,10 @@ namespace Obledor.PEG
         [Conditional( "DEBUG" )]
         public static void LogCall( string message )
         {
-            // The caller's frame is one level up. The method is fetched but not used.
+            // The caller's frame is one level up.
             var frame = new StackFrame( 1 );
             var method = frame.GetMethod();
+            WriteLine( $"{method?.Name}: {message}" );
         }
     }
 }

@@ -103,8 +103,8 @@ namespace Obledor.PEG
         {
             IResult<T, TCursor> result = null;
             // Tries each cursor the traversal yields from a clone of the start, stopping at the
-            // first success; if none succeeds, the last failure is returned, and null if nothing
-            // is yielded.
+            // first success; if none succeeds, the last failure is returned, and a failure at the
+            // given cursor if nothing is yielded.
             foreach (var nonStrictCursor in traversal.Traverse(cursor.Clone()))
             {
                 result = rule.Parse(nonStrictCursor);
@@ -112,7 +112,7 @@ namespace Obledor.PEG
                     break;
             }
 
-            return result;
+            return result ?? new ErrorResult<T, TCursor>(cursor);
         }
 
         /// <summary>

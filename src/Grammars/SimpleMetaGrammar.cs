@@ -255,8 +255,8 @@ namespace Obledor.PEG.Grammars
                 )
                 select new XElement("range",
                     range == null ? null : new[] {
-                        new XAttribute("min", range.min.ToString()),
-                        new XAttribute("max", range.max.ToString())
+                        new XAttribute("min", range.min.Literal),
+                        new XAttribute("max", range.max.Literal)
                     },
                     choices
                 );

@@ -38,8 +38,7 @@ namespace Obledor.PEG.Rules
             if ( !value.Success && Expectations != null ) {
                 // Expectations only take effect when the messages are a Token list. All messages
                 // are then replaced by one message at the furthest offset the parse reached.
-                if (value.ErrorMessages is ErrorMessageList<Token> errList) {
-                    // Max throws if the list is empty.
+                if (value.ErrorMessages is ErrorMessageList<Token> errList && errList.Count > 0) {
                     var maxIndex = errList.Select(n => n.Token.Offset).Max();
                     var last = errList.Where(n => n.Token.Offset == maxIndex).First();
                     ErrorMessageList<Token> list = new ErrorMessageList<Token>();

@@ -50,8 +50,8 @@ namespace Obledor.PEG.Rules
     public class XStructureRule : IRule<XElement[], XElement>
     {
 		/// <summary>
-		/// Pattern tree. Names must match level by level. MatchAttributesAndText returns true
-		/// unconditionally, so attributes and text in the pattern take no part in the match.
+		/// Pattern tree. Names must match level by level, and the pattern's attributes and own text
+		/// must be on the matched element.
 		/// </summary>
 		public XElement Structure;
 
@@ -172,7 +172,10 @@ namespace Obledor.PEG.Rules
 
 		private bool MatchAttributesAndText(XElement a, XElement b)
         {
-			return true;
+			// every pattern attribute has the same value on the element, and pattern text equals the element's own text
+			var text = string.Concat(a.Nodes().OfType<XText>().Select(n => n.Value));
+			return a.Attributes().All(n => b.Attribute(n.Name)?.Value == n.Value)
+				&& (text.Length == 0 || text == string.Concat(b.Nodes().OfType<XText>().Select(n => n.Value)));
         }
     }
 }
