@@ -57,6 +57,7 @@ public class GrammarTests
             rule memoize List range(Item, ",")[1-3]:items EOF -> <list bind-value="items"/>;
             rule Item Number:n -> <num bind-value="n"/> | Word;
             """);
+        Directory.Delete(folder, true);
 
         Assert.True(result.Success);
         Assert.Equal("""<grammar><token name="Number" regex="\d+" /><token name="Space" skippable="true" regex="\s+" />""" +
