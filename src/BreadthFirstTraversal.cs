@@ -37,12 +37,15 @@ namespace Obledor.PEG
                 queue.Enqueue(cursor);
                 if (traverseCurrentSiblings)
                 {
-                    // The start cursor is already queued, so it gets cloned before moving. Only
-                    // the one next sibling is added here; later siblings are not.
+                    // The start cursor is already queued, so it gets cloned before moving. Every
+                    // following sibling is added here.
                     cursor = cursor.Clone();
                     cursor.MoveToNextSibling();
-                    if(cursor.Current != null)
+                    while(cursor.Current != null)
+                    {
                         queue.Enqueue(cursor.Clone());
+                        cursor.MoveToNextSibling();
+                    }
                 }
             }
 

@@ -105,7 +105,7 @@ namespace Obledor.PEG
             // Tries each cursor the traversal yields from a clone of the start, stopping at the
             // first success; if none succeeds, the last failure is returned, and a failure at the
             // given cursor if nothing is yielded.
-            foreach (var nonStrictCursor in traversal.Traverse(cursor.Clone()))
+            foreach (var nonStrictCursor in (traversal ?? SiblingsTraversal.Instance).Traverse(cursor.Clone()))
             {
                 result = rule.Parse(nonStrictCursor);
                 if (result.Success)

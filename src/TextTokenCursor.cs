@@ -117,7 +117,7 @@ namespace Obledor.PEG
                 {
                     foreach ( var skippableTokenType in TokenTypes.Where( n => n.Skippable ) )
                     {
-                        if ( TokenType.TryMatch( Text, Position, skippableTokenType?.Regex, skippableTokenType?.Pattern, literalIgnoreCase, out literalResult, out consumedCharacters ) )
+                        if ( TokenType.TryMatch( Text, Position, skippableTokenType?.Regex, skippableTokenType?.Pattern, skippableTokenType.IgnoreCase, out literalResult, out consumedCharacters ) )
                         {
                             if ( skippableTokenType?.Processor != null )
                                 literalResult = skippableTokenType.Processor.Invoke( literalResult );
@@ -210,8 +210,9 @@ namespace Obledor.PEG
                     var line = Line;
                     var column = Column;
 
-                    foreach ( var tokenType in TokenTypes )
+                    for ( var index = 0; index < TokenTypes.Count; index++ )
                     {
+                        var tokenType = TokenTypes[ index ];
                         if ( tokenType.TryMatch( Text, _currentConsumedPosition, out _current, out var consumedCharacters ) )
                         {
                             _current.Line = line;
@@ -240,23 +241,27 @@ namespace Obledor.PEG
                                 };
                                 break;
                             }
+
+                            // After a skip, every type is tried again from the first.
+                            index = -1;
                         }
                     }
                 }
             }
 
-            // Nothing matched, so an unknown token is produced and nothing is consumed. Resetting
-            // _currentConsumedPosition to 0 means a later MoveToNextSibling would step backwards
-            // to offset 0.
+            // Nothing matched, so an unknown token is produced. Like end of input, its Line and
+            // Column are those after any skip. A later MoveToNextSibling steps over the one
+            // character that nothing matched.
             if ( _current == null )
             {
-                _currentConsumedPosition = 0;
+                _Advance( Position, _currentConsumedPosition - Position, Line, Column, out var line, out var column );
+                _currentConsumedPosition++;
                 _current = new Token()
                 {
                     TokenType = TokenType.TokenUnknown,
                     Offset = Position,
-                    Line = Line,
-                    Column = Column
+                    Line = line,
+                    Column = column
                 };
             }
 

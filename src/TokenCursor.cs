@@ -83,7 +83,7 @@ namespace Obledor.PEG
                     if ( skipSkippableTokens && token.TokenType.Skippable )
                         MoveToNextSibling();
                 }
-                while ( skipSkippableTokens && token.TokenType.Skippable );
+                while ( skipSkippableTokens && token.TokenType.Skippable && Current != null );
                 // On failure the position goes back to the start, undoing any skipped tokens.
                 Position = start;
             }

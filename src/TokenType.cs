@@ -39,7 +39,7 @@ namespace Obledor.PEG
         {
             // IgnorePatternWhitespace is always set, so plain spaces in a pattern are ignored
             // unless escaped or in a class; RegexEncode escapes spaces for this reason.
-            RegexOptions regexOptions = RegexOptions.Multiline|RegexOptions.IgnorePatternWhitespace;
+            RegexOptions regexOptions = (multiline ? RegexOptions.Multiline : RegexOptions.None)|RegexOptions.IgnorePatternWhitespace;
             if (ignoreCase)
                 regexOptions |= RegexOptions.IgnoreCase;
 

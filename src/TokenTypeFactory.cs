@@ -67,11 +67,11 @@ namespace Obledor.PEG
         {
             // Whitespace that is neither at a line start nor followed by a line end; with
             // linejoin, the joiner followed by a line break also counts as space.
-            string pattern = @"(?<!^)\s+(?!($|\n|\r))";
+            string pattern = @"(?<!^)[^\S\r\n]+(?!($|\n|\r))";
             if (linejoin != null)
             {
                 linejoin = RegexEncode(linejoin);
-                pattern = $@"(?<!^)(\s|({linejoin}($|\n|\r)))+(?!($|\n|\r))";
+                pattern = $@"(?<!^)([^\S\r\n]|({linejoin}(\r?\n|\r)))+(?!($|\n|\r))";
             }
             return TokenType.FromPattern(pattern, name, skippable);
         }
@@ -102,7 +102,7 @@ namespace Obledor.PEG
             // The atomic reserved-word check followed by \b rejects only whole reserved words, so
             // "format" is still allowed when "for" is reserved.
             if (reservedWords != null)
-                pattern = $@"\b(?!(?>({string.Join('|', reservedWords.Select(RegexEncode))}))\b)" + pattern;
+                pattern = $@"\b(?!(?>({string.Join('|', reservedWords.Select(RegexEncode))})\b))" + pattern;
 
             return TokenType.FromPattern(pattern, name, ignoreCase: ignoreCase);
         }
@@ -133,8 +133,9 @@ namespace Obledor.PEG
 
             symbol = RegexEncode(symbol);
             // For a double quote symbol this builds "[^"\\]*(?:\\.[^"\\]*)*", so an escaped quote
-            // does not end the string.
-            return TokenType.FromPattern(symbol + @"[^" + symbol + @"\\]*(?:\\.[^" + symbol + @"\\]*)*" + symbol, name, processor: processor);
+            // does not end the string. Without multiLine, line breaks are excluded too.
+            var excluded = symbol + @"\\" + (multiLine ? string.Empty : @"\r\n");
+            return TokenType.FromPattern(symbol + @"[^" + excluded + @"]*(?:\\.[^" + excluded + @"]*)*" + symbol, name, processor: processor);
         }
 
         public static TokenType SingleLineComment(string symbol = "//", string name = "SingleLineComment", bool skippable = true,
@@ -152,9 +153,8 @@ namespace Obledor.PEG
         public static TokenType MultiLineComment(string name = "MultiLineComment", string startSymbol = "/*", string endSymbol = "*/",
                                                  bool skippable = true)
         {
-            // "(.|\n)*" is greedy, so a match runs to the last end symbol in the input, not the
-            // first.
-            return TokenType.FromPattern($"{RegexEncode(startSymbol)}(.|\\n)*{RegexEncode(endSymbol)}", name, skippable);
+            // "(.|\n)*?" is lazy, so a match ends at the first end symbol after the start.
+            return TokenType.FromPattern($"{RegexEncode(startSymbol)}(.|\\n)*?{RegexEncode(endSymbol)}", name, skippable);
         }
 
         public static string RegexEncode(string input)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using Obledor.PEG.Rules;
 using Obledor.PEG.Utils;
@@ -18,10 +19,10 @@ namespace Obledor.PEG.Grammars
         /// </summary>
         private static readonly TokenType QuotedString = TokenType.FromPattern(@"""[^""\\]*(?:\\.[^""\\]*)*""", "QuotedString", false, processor: TokenTypeFactory.ProcessRemoveQuotes);
         /// <summary>
-        /// The lookahead admits a lone 0 or a nonzero first digit, so "012" never matches from its
-        /// start. There is no minus sign, so negative numbers do not tokenize.
+        /// An optional minus sign, then the lookahead admits a lone 0 or a nonzero first digit, so
+        /// "012" never matches from its start.
         /// </summary>
-        private static readonly TokenType Number = TokenType.FromPattern(@"(?=0(?!\d)|[1-9])\d+(\.\d+)?([eE][+-]?\d+)?", "Number");
+        private static readonly TokenType Number = TokenType.FromPattern(@"-?(?=0(?!\d)|[1-9])\d+(\.\d+)?([eE][+-]?\d+)?", "Number");
         private static readonly TokenType BracketStart = TokenType.FromString("[");
         private static readonly TokenType BracketEnd = TokenType.FromString("]");
         /// <summary>
@@ -61,7 +62,7 @@ namespace Obledor.PEG.Grammars
                     TokenGrammar.Range(from name in TokenGrammar.Token(QuotedString)
                                        from _ in TokenGrammar.Token(":")
                                        from val in Json
-                                       select new XElement(name.Literal, val),
+                                       select new XElement(XmlConvert.EncodeLocalName(name.Literal), val),
                                        TokenGrammar.Token(",")),
                     TokenGrammar.Token("}")
                 )

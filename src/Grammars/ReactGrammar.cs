@@ -79,7 +79,7 @@ namespace Obledor.PEG.Grammars
                     startname.Literal.Substring(1),
                     attributes,
                     (inner.Count() == 1
-                     && inner.First().Name == (ReactNS + "react")
+                     && inner.First()?.Name == (ReactNS + "react")
                      ? inner.First().Value
                      : (inner.Count() == 1
                         && inner.First()?.Name == "text"

@@ -717,7 +717,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 	private IRule<XResultUnion, TCursor> BuildUnorderedRule(XElement unorderedElement)
 	{
 		var args = unorderedElement.Elements().ToArray();
-		if(args.Length < 1 || args.Length > 2)
+		if(args.Length < 1)
 		{
 			throw new XmlGrammarImportException("unordered must have at least 1 child element", unorderedElement);
 		}

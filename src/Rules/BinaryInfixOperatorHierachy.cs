@@ -20,7 +20,7 @@ public class BinaryInfixOperatorHierachy<T> : IRule<T, Token> where T : class
     }
 
     public bool Memoize = true;
-    public string Name = "BinaryOperatorHierachy";
+    public string Name = Guid.NewGuid().ToString();
 
     public BinaryInfixOperatorHierachy()
     {
@@ -68,7 +68,7 @@ public class BinaryInfixOperatorHierachy<T> : IRule<T, Token> where T : class
 
     public IResult<T, Token> Parse(ICursor<Token> cursor)
     {
-        // The memo key is the position plus Name. Two instances sharing the default Name would
+        // The memo key is the position plus Name. The default Name is random, so instances don't
         // read each other's cached results.
         if ( Memoize && Name != null && cursor.State.TryGetMemo<IResult<T, Token>>(cursor.Position, Name, out var cachedValue) ) {
             return cachedValue;
@@ -126,7 +126,7 @@ public class BinaryInfixOperatorHierachy<T> : IRule<T, Token> where T : class
         // the loop.
         var resultValue = operandResult.Success
             ? (IResult<T, Token>)new ParsedResult<T, Token>(result, cursor, errorMessages)
-            : new ErrorResult<T, Token>(cursor, errorMessages);
+            : new ErrorResult<T, Token>(cursor, operandResult.ErrorMessages);
         
         if ( Memoize && Name != null ) {
             // The memo is stored under the start position. `cursor` has moved past the parsed
@@ -187,7 +187,7 @@ public class BinaryInfixOperatorHierachy<T> : IRule<T, Token> where T : class
                 if (skipSkippableTokens && token.TokenType.Skippable)
                     cursor.MoveToNextSibling();
             }
-            while (skipSkippableTokens && token.TokenType.Skippable);
+            while (skipSkippableTokens && token.TokenType.Skippable && cursor.Current != null);
         }
             
         token = null;

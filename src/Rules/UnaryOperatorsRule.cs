@@ -17,7 +17,7 @@ namespace Obledor.PEG.Rules
 		public Func<T, T, T> Factory { get; set; }
 
 		public bool Memoize = true;
-		public string Name = nameof(UnaryOperatorsRule<T>);
+		public string Name = Guid.NewGuid().ToString();
 
 		public UnaryOperatorsRule()
 		{
@@ -119,7 +119,7 @@ namespace Obledor.PEG.Rules
 			}
 
 			// error result only when the terminal failed to parse
-			IResult<T, Token> r = result.Success == false ? new ErrorResult<T, Token>(cursor, errors) : new ParsedResult<T, Token>(parseResult, cursor, errors);
+			IResult<T, Token> r = result.Success == false ? new ErrorResult<T, Token>(cursor, result.ErrorMessages) : new ParsedResult<T, Token>(parseResult, cursor, errors);
 
 			// store memo of the result
 			if (Memoize == true && Name != null)

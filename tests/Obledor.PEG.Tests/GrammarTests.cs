@@ -16,6 +16,8 @@ public class GrammarTests
 
         Assert.True(grammar.TryParse(cursor, out var ast, out _));
         Assert.Equal("<object><a><array><number>1</number><true /></array></a><b><string>x</string></b></object>", Flat(ast));
+        Assert.True(grammar.TryParse(new TokenCursor(grammar.Tokenizer.Tokenize("""{"a b": -1}""")), out ast, out _));
+        Assert.Equal("<object><a_x0020_b><number>-1</number></a_x0020_b></object>", Flat(ast));
     }
 
     [Fact]
@@ -39,6 +41,8 @@ public class GrammarTests
         Assert.Equal("""<div class="a"><attribute name="title" xmlns="https://templates.example/react/2018"> n &lt; 1 </attribute>""" +
                      """<p><text>Hi &lt;b&gt;</text></p><react xmlns="https://templates.example/react/2018"> name </react><br /></div>""", Flat(ast));
         Assert.False(new ReactGrammar().TryParse(new TextTokenCursor("<a><b></a>", new[] { ReactGrammar.WhiteSpace }), out _, out _));
+        Assert.True(new ReactGrammar().TryParse(new TextTokenCursor("<a> </a>", new[] { ReactGrammar.WhiteSpace }), out ast, out _));
+        Assert.Equal("<a />", Flat(ast));
     }
 
     [Fact]
@@ -131,6 +135,8 @@ public class GrammarTests
             Flat(result.Value));
         Assert.Null(importer.Rules["Pair"].Parse(new TextTokenCursor("a = 1", importer.TokenTypes)).ErrorMessages);
         Assert.False(importer.Parse("a = 1,").Success);
+        importer.Import("""<grammar><rule name="Any"><unordered><matchterminal value="x"/><matchterminal value="y"/><matchterminal value="z"/></unordered></rule></grammar>""");
+        Assert.Equal(3, importer.Rules["Any"].Parse(new TextTokenCursor("z x y", importer.TokenTypes)).Value.Collection.Count);
     }
 
     [Fact]

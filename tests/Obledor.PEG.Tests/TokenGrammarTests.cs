@@ -154,6 +154,8 @@ public class TokenGrammarTests
         Assert.Null(cursor.Current);
         Assert.False(Name.TryParse(Text("\n  1"), out _, out var errors));
         Assert.Equal((2, 3), (errors[0].Token.Line, errors[0].Token.Column));
+        var unmatched = SiblingsTraversal.Instance.Traverse(new TextTokenCursor("a @ 1", new[] { Number, Identifier, WhiteSpace }));
+        Assert.Equal("Identifier,Unknown,Integer,EndOfInput", string.Join(",", unmatched.Take(5).Select(c => c.Current.TokenType.Name)));
     }
 
     [Fact]
@@ -166,6 +168,9 @@ public class TokenGrammarTests
         infix.RegisterOperator(1, "-", "Sub");
 
         Assert.Equal("Sub(Add(!(a),Mul(b,?(!(c)))),d)", infix.Parse(Tokens("a! + b * c!? - d")).Value);
+        var numbers = new BinaryInfixOperatorHierachy<string>(new UnaryOperatorsRule<string>(Integer.Select(n => $"{n}"), (operand, op) => $"{op}({operand})",
+            TokenGrammar.Token("!").Select(t => t.Literal)), (op, left, right) => $"{op}({left},{right})", ("+", "Add"));
+        Assert.Equal("Add(1,!(2))", TokenGrammar.Choice(infix, numbers).Parse(Tokens("1 + 2!")).Value);
     }
 
     [Fact]
@@ -176,6 +181,9 @@ public class TokenGrammarTests
         Assert.Equal("Sub(Sub(a,Mul(b,c)),d)", infix.Parse(Text("a - b * c - d")).Value);
         var trailing = infix.Parse(Tokens("a * b -"));
         Assert.Equal(("Mul(a,b)", "-"), (trailing.Value, trailing.Cursor.Current.Literal));
+        var noEnd = infix.Parse(new TokenCursor(Tokenizer.Tokenize("a * b ", true).SkipLast(1)));
+        Assert.Equal("Mul(a,b)", noEnd.Value);
+        Assert.False(TokenGrammar.Token("-").Parse(noEnd.Cursor).Success);
         Assert.Throws<ParserException>(() => new BinaryInfixOperatorHierachy<string>().Parse(Tokens("a")));
     }
 }

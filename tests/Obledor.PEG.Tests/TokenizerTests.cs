@@ -20,10 +20,14 @@ public class TokenizerTests
             TokenType.FromString("=", "Equals"),
             TokenType.FromRegex(new System.Text.RegularExpressions.Regex(@"\G\+"), "Plus"));
 
-        var tokens = tokenizer.Tokenize("if iffy = 1.5 + \"a\\\"b\" // note\n/* x */ else $$");
+        var tokens = tokenizer.Tokenize("if iffy = 1.5 + \"a\\\"b\" // note\n/* x */ else /* y */ $$");
 
         Assert.Equal("Keyword:if@1:1 Identifier:iffy@1:4 Equals:=@1:9 Number:1.5@1:11 Plus:+@1:15 " +
-                     "QuotedString:a\"b@1:17 Keyword:else@2:9 Unknown:$$@2:14 EndOfInput:@2:16", Describe(tokens));
+                     "QuotedString:a\"b@1:17 Keyword:else@2:9 Unknown:$$@2:22 EndOfInput:@2:24", Describe(tokens));
+        var embedded = new Tokenizer(TokenTypeFactory.Identifier(), TokenTypeFactory.WhiteSpaceEmbedded(),
+            TokenTypeFactory.WhiteSpaceToEndOfLine(consumeNewline: false), TokenType.FromString("\n", "Newline"));
+        Assert.Equal("Identifier:a@1:1 Identifier:b@1:3 Newline:\n@1:5 Identifier:c@2:1 EndOfInput:@2:2",
+            Describe(embedded.Tokenize("a b \nc")));
     }
 
     [Fact]
@@ -46,11 +50,11 @@ public class TokenizerTests
         var tokenizer = new Tokenizer(
             TokenTypeFactory.WhiteSpace(),
             TokenType.FromString("SELECT", "Select", ignoreCase: true),
-            TokenTypeFactory.Identifier(new[] { "for" }),
+            TokenTypeFactory.Identifier(new[] { "for", "form" }),
             TokenTypeFactory.Integer(allowSigned: true));
 
-        Assert.Equal("Identifier:format@1:1 Unknown:for@1:8 EndOfInput:@1:11",
-            Describe(tokenizer.Tokenize("format for")));
+        Assert.Equal("Identifier:format@1:1 Unknown:form@1:8 EndOfInput:@1:12",
+            Describe(tokenizer.Tokenize("format form")));
         Assert.Equal("Select:sElEcT@1:1 Integer:-7@1:8 EndOfInput:@1:10",
             Describe(tokenizer.Tokenize("sElEcT -7")));
     }

@@ -98,6 +98,7 @@ public class XmlTests
         Assert.Equal("a,b,c,d", Names(BreadthFirstTraversal.Instance.Traverse(At(tree))));
         Assert.Equal("a,b,d,c", Names(DepthFirstTraversal.Instance.Traverse(At(tree))));
         Assert.Equal("b,c", Names(SiblingsTraversal.Instance.Traverse(At(b))));
+        Assert.Equal("b,c,d,e", Names(BreadthFirstTraversal.Instance.Traverse(At(Tree.Element("b")), true)));
     }
 
     [Fact]
