@@ -244,11 +244,11 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 			// Without "!", the template is skipped when the bound value is an empty collection.
 			// With "!", it is skipped in every other case. A value that is not a collection never
 			// counts as empty.
-			var not = true;
+			var skipWhenEmpty = true;
 			if(ifBinding.StartsWith("!"))
 			{
 				ifBinding = ifBinding.Substring(1);
-				not = false;
+				skipWhenEmpty = false;
 			}
 			var index = bindings.IndexOf(ifBinding);
 			// An unknown binding produces an empty result whether or not "!" was given.
@@ -260,7 +260,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 			var result = results[index];
 			
 			if(
-				not ==
+				skipWhenEmpty ==
 				(
 					(result.Value as IEnumerable<object> != null) 
 					&& 
@@ -340,7 +340,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 						"content()"             => result.Content,
 						"name()"                => result.Name,
 						null                    => result.Value,
-						_ => throw new XmlGrammarImportException("Unhandled bind-value operation: "+ operation, (XElement)null),
+						_ => throw new XmlGrammarImportException("Unhandled bind-value operation: "+ operation),
 					};
 					
 				}
@@ -583,7 +583,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 			{
 				// With a single child, its result is wrapped in a one-item list so that the index
 				// lookup matches bindingNames.
-				return child.Select(tmp => BuildOutput(output, new List<XResultUnion> { tmp }, bindingNames));
+				return child.Select(result => BuildOutput(output, new List<XResultUnion> { result }, bindingNames));
 			}
 			else
 			{
@@ -600,8 +600,8 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		{
 			// A select element with no matcher, or with several matchers and no output, cannot be
 			// built.
-			var posInfo = source is IXmlLineInfo ixq && ixq.HasLineInfo()
-							? $" at line {ixq.LineNumber} col {ixq.LinePosition}"
+			var posInfo = source is IXmlLineInfo lineInfo && lineInfo.HasLineInfo()
+							? $" at line {lineInfo.LineNumber} col {lineInfo.LinePosition}"
 							: "";
 			throw new XmlGrammarImportException("Failed to build a select rule"+ posInfo +".", source);
 		}
@@ -619,16 +619,16 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		
 		// The three children are matched in order, and only the middle result is kept.
 		return childRules[0]
-				.SelectMany(_ => childRules[1], (a, tmp) => new { a, tmp })
-				.SelectMany(a => childRules[2], (a, __) => a.tmp);
+				.SelectMany(_ => childRules[1], (a, middle) => new { a, middle })
+				.SelectMany(a => childRules[2], (a, __) => a.middle);
 	}
 	
-	private IRule<XResultUnion, TCursor> BuildLeftAssociativeRangeRule(XElement betweenElement)
+	private IRule<XResultUnion, TCursor> BuildLeftAssociativeRangeRule(XElement leftAssociativeRangeElement)
 	{
-		var args = betweenElement.Elements().ToArray();
+		var args = leftAssociativeRangeElement.Elements().ToArray();
 		if(args.Length != 2)
 		{
-			throw new XmlGrammarImportException("leftassociativeranges must have 2 child elements", betweenElement);
+			throw new XmlGrammarImportException("leftassociativeranges must have 2 child elements", leftAssociativeRangeElement);
 		}
 		
 		var itemRule        = BuildRule(args[0], true);
@@ -644,7 +644,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 				var nodeType = op.Token?.Literal ?? op.Element?.Name.LocalName ?? op.Collection?.FirstOrDefault()?.Token?.Literal ?? op.Collection?.FirstOrDefault()?.Element?.Name.LocalName;
 				if(nodeType == null)
 				{
-					throw new XmlGrammarImportException("leftassociativerange operation can't be null", (XElement)null);
+					throw new XmlGrammarImportException("leftassociativerange operation can't be null");
 				}
 				
 				var node = new XElement(
@@ -704,7 +704,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 			throw new XmlGrammarImportException("ranges must have 1 or 2 child elements", rangeElement);
 		}
 		
-		var rules = args.Select(n => (IRule<XResultUnion, TCursor>)BuildRule(n, true)).ToList();
+		var rules = args.Select(n => BuildRule(n, true)).ToList();
 		// With a second child, that child is matched as a separator between repetitions.
 		var rule = rules.Count switch {
 			1 => new RangeRule<XResultUnion, TCursor>(rules[0], min, max, true) as IRule<List<XResultUnion>, TCursor>,
@@ -722,7 +722,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 			throw new XmlGrammarImportException("unordered must have at least 1 child element", unorderedElement);
 		}
 		
-		var rules = args.Select(n => (IRule<XResultUnion, TCursor>)BuildRule(n, true)).ToList();
+		var rules = args.Select(n => BuildRule(n, true)).ToList();
 		
 		return new UnorderedOptionalRangeRule<XResultUnion, TCursor>(rules).Select(collection => new XResultUnion(collection));
 	}
@@ -767,7 +767,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		}
 		else
 		{
-			throw new XmlGrammarImportException("Unhandled terminal type: "+ cursorType.Name, (XElement)null);
+			throw new XmlGrammarImportException("Unhandled terminal type: "+ cursorType.Name);
 		}
 	}
 	
