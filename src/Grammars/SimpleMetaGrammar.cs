@@ -51,7 +51,7 @@ namespace Obledor.PEG.Grammars
         public readonly NamedRule<XElement, Token> MatchOptional = new NamedRule<XElement, Token>(null, "MatchOptional");
         public readonly NamedRule<XElement, Token> OutputMarkup = new NamedRule<XElement, Token>(null, "OutputMarkup");
 
-        Dictionary<string,string> Hack = new Dictionary<string,string>();
+        Dictionary<string,string> DefinitionKinds = new Dictionary<string,string>();
         public SimpleMetaGrammar()
         {
             Tokenizer = new Tokenizer(new [] {
@@ -66,7 +66,8 @@ namespace Obledor.PEG.Grammars
             });
 
             // Imports, tokens and rules must come in that order. This lets every name an import or
-            // token definition registers in Hack be known before any rule body refers to it.
+            // token definition registers in DefinitionKinds be known before any rule body refers to
+            // it.
             GrammarDefinition.Rule =
                 from imports in TokenGrammar.Range<XElement>(ImportDefinition)
                 from tokens in TokenGrammar.Range<XElement>(TokenDefinition)
@@ -94,7 +95,7 @@ namespace Obledor.PEG.Grammars
                         {
                             if (e.Name.LocalName == "token")
                             {
-                                Hack[e.Attribute("name").Value] = "token";
+                                DefinitionKinds[e.Attribute("name").Value] = "token";
                             }
                         }
                 });
@@ -123,7 +124,7 @@ namespace Obledor.PEG.Grammars
                         options.Where(n => n.name == "skippable").Select(n => new XAttribute("skippable", "true")).FirstOrDefault(),
                         options.Where(n => n.name == "process").Select(n => new XAttribute("process", n.val)).FirstOrDefault(),
                         options.Where(n => n.name == "regex").Select(n => new XAttribute("regex", n.val.Replace("\\\"", "\""))).First()),
-                    x => Hack[name.Literal] = "token"
+                    x => DefinitionKinds[name.Literal] = "token"
                 );
 
             // Rule options such as errorbounds and memoize come before the rule name, each at most
@@ -146,7 +147,7 @@ namespace Obledor.PEG.Grammars
                         options.Where(n => n.name == "errorbounds").Select(n => new XAttribute("errorbounds", "true")).FirstOrDefault(),
                         options.Where(n => n.name == "memoize").Select(n => new XAttribute("memoize", "true")).FirstOrDefault(),
                         choices),
-                    x => Hack[name.Literal] = "rule"
+                    x => DefinitionKinds[name.Literal] = "rule"
                 );
             // MatchSelect is tried first because it also begins with MatchItems. If MatchItem came
             // first, it could take the leading item and leave the "->" unconsumed.
@@ -228,11 +229,11 @@ namespace Obledor.PEG.Grammars
                 from name in TokenGrammar.Token("EOF")
                 select new XElement("eof");
 
-            // The tag depends on the contents of Hack at the moment this reference is read. A name
-            // that is unknown, or that was registered as a rule, produces matchrule.
+            // The tag depends on the contents of DefinitionKinds at the moment this reference is
+            // read. A name that is unknown, or that was registered as a rule, produces matchrule.
             MatchReference.Rule = 
                 from name in TokenGrammar.Token(IdentifierToken)
-                select new XElement((Hack.ContainsKey(name.Literal) && Hack[name.Literal] == "token") ? "matchterminal" : "matchrule", new XAttribute("name", name.Literal));
+                select new XElement((DefinitionKinds.ContainsKey(name.Literal) && DefinitionKinds[name.Literal] == "token") ? "matchterminal" : "matchrule", new XAttribute("name", name.Literal));
 
             // The parentheses hold one or two items separated by commas. The optional "[min-max]"
             // suffix copies both numbers into attributes as they are written; for example, [2-5]
@@ -332,7 +333,7 @@ namespace Obledor.PEG.Grammars
                 var input = loader.LoadAsync(filename+".gs").GetAwaiter().GetResult();
                 if (input != null) {
                     // The .gs source is parsed with this same instance, so the nested parse shares
-                    // Hack with the outer one and clears the same memo tables.
+                    // DefinitionKinds with the outer one and clears the same memo tables.
                     var result = Parse(input);
                     var grammar = result.Success ? result.Value : null;
                     return grammar?.Name.LocalName == "grammar" ? grammar : null;
@@ -341,8 +342,8 @@ namespace Obledor.PEG.Grammars
             return null;
         }
         /// <summary>
-        /// Parse uses its own token list, not the Tokenizer field. Hack is not reset here, so names
-        /// registered by earlier parses stay visible.
+        /// Parse uses its own token list, not the Tokenizer field. DefinitionKinds is not reset
+        /// here, so names registered by earlier parses stay visible.
         /// </summary>
         public IResult<XElement,Token> Parse(string input)
         {
