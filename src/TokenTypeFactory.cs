@@ -19,15 +19,13 @@ namespace Obledor.PEG
         /// </summary>
         public static readonly Func<string, string> ProcessRemoveQuotes = s =>
         {
-            string str = s;
-            return str.Substring(1, str.Length - 1 - 1);
+            return s.Substring(1, s.Length - 2);
         };
 
         // Remove quotes and unescape \"
         public static readonly Func<string, string> ProcessRemoveQuotesAndUnescapeDoublequotes = s =>
         {
-            string str = s;
-            return str.Substring(1, str.Length - 1 - 1).Replace(@"\""", @"""");
+            return s.Substring(1, s.Length - 2).Replace(@"\""", @"""");
         };
 
         /// <summary>
