@@ -38,25 +38,25 @@ namespace Obledor.PEG
             {
                 // The first matching type wins, so order matters, for example keywords before
                 // identifiers.
-                foreach (var tt in TokenTypes)
-                    if (tt.TryMatch(input, offset, out token, out int consumedchars))
+                foreach (var tokenType in TokenTypes)
+                    if (tokenType.TryMatch(input, offset, out token, out int consumedCharacters))
                     {
-                        if (consumedchars == 0) // Shouldn't happen with TokenUnknown in place, but tokens could specify an empty string as the pattern
+                        if (consumedCharacters == 0) // Shouldn't happen with TokenUnknown in place, but tokens could specify an empty string as the pattern
                             throw new ParserException("Token consumed 0 characters");
                         // update the line and column information for this token
                         token.Line = line;
                         token.Column = column;
                         // loop through all characters that were consumed and update the line and column information
-                        for (int i = offset; i < offset + consumedchars; ++i)
+                        for (int i = offset; i < offset + consumedCharacters; ++i)
                         {
                             if (input[i] == '\n') { line++; column = 1; }
                             else if (input[i] != '\r') column++;
                         }
-                        offset += consumedchars;
+                        offset += consumedCharacters;
 
                         // Skippable tokens still advance the offset and the line count, but are
                         // not yielded.
-                        if (!emitSkippableTokens && tt.Skippable)
+                        if (!emitSkippableTokens && tokenType.Skippable)
                             break;
 
                         yield return token;
