@@ -15,7 +15,7 @@ namespace Obledor.PEG.Rules
             Rule = rule;
             // An unnamed rule gets a random name, so its memo entries can never collide with
             // another rule's.
-            Name = name ?? Guid.NewGuid().ToString(); ;
+            Name = name ?? Guid.NewGuid().ToString();
             Expectations = expectations;
             Memoize = memoize;
             IsErrorBoundary = isErrorBoundary; 
@@ -39,8 +39,8 @@ namespace Obledor.PEG.Rules
                 // Expectations only take effect when the messages are a Token list. All messages
                 // are then replaced by one message at the furthest offset the parse reached.
                 if (value.ErrorMessages is ErrorMessageList<Token> errList && errList.Count > 0) {
-                    var maxIndex = errList.Select(n => n.Token.Offset).Max();
-                    var last = errList.Where(n => n.Token.Offset == maxIndex).First();
+                    var maxOffset = errList.Select(n => n.Token.Offset).Max();
+                    var last = errList.Where(n => n.Token.Offset == maxOffset).First();
                     ErrorMessageList<Token> list = new ErrorMessageList<Token>();
                     list.Add(new ErrorMessage<Token>(last.Token, Expectations));
                     value = new ErrorResult<T, TCursor>(value.Cursor, list as ErrorMessageList<TCursor>);

@@ -42,10 +42,9 @@ public class TokenRule : IRule<Token, Token>
             suboptimalToken = clone.Current ?? suboptimalToken;
         }
         
-        var errorMessage = new ErrorMessage<Token>((suboptimalToken), $"Unexpected token");
+        var errorMessage = new ErrorMessage<Token>(suboptimalToken, "Unexpected token");
         var list = new ErrorMessageList<Token>() { errorMessage };
         // The error carries the unmoved cursor, so a failed match consumes nothing.
-        IResult<Token, Token> errorResult = new ErrorResult<Token, Token>(cursor, list);
-        return errorResult;
+        return new ErrorResult<Token, Token>(cursor, list);
     }
 }
