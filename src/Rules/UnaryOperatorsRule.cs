@@ -39,9 +39,9 @@ namespace Obledor.PEG.Rules
 
 		public void RegisterOperators(params IRule<T, Token>[] operators)
 		{
-			foreach (var c in operators)
+			foreach (var operatorRule in operators)
 			{
-				RegisterOperator(c);
+				RegisterOperator(operatorRule);
 			}
 		}
 
@@ -69,8 +69,7 @@ namespace Obledor.PEG.Rules
 			ErrorMessageList<Token> errors = null;
 
 			// Step 1: parse standard value term
-			IResult<T, Token> result = null;
-			result = TerminalRule.Parse(cursor);
+			IResult<T, Token> result = TerminalRule.Parse(cursor);
 
 			// starting cursor with first children
 			ICursor<Token> initialCursor = cursor;
@@ -119,18 +118,18 @@ namespace Obledor.PEG.Rules
 			}
 
 			// error result only when the terminal failed to parse
-			IResult<T, Token> r = result.Success == false ? new ErrorResult<T, Token>(cursor, result.ErrorMessages) : new ParsedResult<T, Token>(parseResult, cursor, errors);
+			IResult<T, Token> resultValue = result.Success == false ? new ErrorResult<T, Token>(cursor, result.ErrorMessages) : new ParsedResult<T, Token>(parseResult, cursor, errors);
 
 			// store memo of the result
 			if (Memoize == true && Name != null)
 			{
 				// Stored under the start position, not the end position, so a lookup at the same
 				// start replays the whole chain.
-				initialCursor.State.SetMemo(initialCursor.Position, Name, r);
+				initialCursor.State.SetMemo(initialCursor.Position, Name, resultValue);
 			}
 
 			// return found result
-			return r;
+			return resultValue;
 		}
 	}
 }
