@@ -29,12 +29,12 @@ namespace Obledor.PEG.Rules
 			while (rules.Any() && (curResult == null || curResult.Success == true))
 			{
 				// all original positions ALWAYS
-				ICursor<TCursor> cursor2 = initialCursor.Clone();
+				ICursor<TCursor> attemptCursor = initialCursor.Clone();
 
 				// find a rule to use
 				foreach (IRule<T, TCursor> rule in rules)
 				{
-					curResult = rule.Parse(cursor2);
+					curResult = rule.Parse(attemptCursor);
 
 					if (curResult.Success == true)
 					{

@@ -31,31 +31,31 @@ namespace Obledor.PEG.Rules
 				if (ElementName == null || ElementName == cursor.Current.Name)
 				{
 					// scope into the element:
-					ICursor<XElement> cursor2 = cursor.Clone();
+					ICursor<XElement> elementCursor = cursor.Clone();
 
-					IResult<TResult, XElement> result2 = null;
+					IResult<TResult, XElement> innerResult = null;
 
 					// try to match the inner rule
 					if (InnerRule != null)
                     {
-						cursor2.MoveToFirstChild();
+						elementCursor.MoveToFirstChild();
 
 						do
 						{
-							// Each attempt gets a clone, so a failed attempt never moves cursor2;
-							// only MoveToNextSibling advances the retry point.
-							result2 = InnerRule.Parse(cursor2.Clone());
+							// Each attempt gets a clone, so a failed attempt never moves
+							// elementCursor; only MoveToNextSibling advances the retry point.
+							innerResult = InnerRule.Parse(elementCursor.Clone());
 
 							// if not strict, try subsequent elements
-							if (!IsStrict && result2.Success == false)
+							if (!IsStrict && innerResult.Success == false)
                             {
-								cursor2.MoveToNextSibling();
+								elementCursor.MoveToNextSibling();
                             }
-						} while (IsStrict == false && result2.Success == false && cursor2.Current != null);
+						} while (IsStrict == false && innerResult.Success == false && elementCursor.Current != null);
 
 						// ensure the rule succeeded AND, when strict, that all sub elements were consumed
-						if (result2.Success == false ||
-							(IsStrict == true && result2.Cursor.Current != null))
+						if (innerResult.Success == false ||
+							(IsStrict == true && innerResult.Cursor.Current != null))
                         {
 							// Failure reports the caller's cursor, so nothing the inner scan moved
 							// leaks out.
@@ -63,18 +63,18 @@ namespace Obledor.PEG.Rules
                         }
 
 						// scope out of the element:
-						cursor2.MoveToParent();
+						elementCursor.MoveToParent();
                     }
 
 					// return the complete result of the inner rule
-					TResult value = result2?.Value ?? (cursor2.Current as TResult);
+					TResult value = innerResult?.Value ?? (elementCursor.Current as TResult);
 
 					// On success the returned cursor sits on the sibling after the matched
 					// element. With no inner rule, the value is the element itself when TResult
 					// accepts an XElement, otherwise null.
-					cursor2.MoveToNextSibling();
+					elementCursor.MoveToNextSibling();
 
-					return new ParsedResult<TResult, XElement>(value, cursor2);
+					return new ParsedResult<TResult, XElement>(value, elementCursor);
 				}
 			}
 

@@ -27,14 +27,14 @@ namespace Obledor.PEG.Rules
 		{
 			if (cursor.Current != null)
 			{
-				ICursor<XElement> cursor2 = cursor.Clone();
+				ICursor<XElement> elementCursor = cursor.Clone();
 
 				bool matched = false;
 
                 // if strict, match only at current element
                 if (IsStrict == true)
 				{
-					matched = IsMatch(cursor2.Current);
+					matched = IsMatch(elementCursor.Current);
 				}
 				else
 				{
@@ -42,24 +42,24 @@ namespace Obledor.PEG.Rules
 
 					// The first hit in traversal order wins, and the cursor jumps to it, so the
 					// result cursor may lie deeper than the input cursor.
-					ICursor<XElement> found = traversalStrategy.Traverse(cursor2, false)
+					ICursor<XElement> found = traversalStrategy.Traverse(elementCursor, false)
 						.FirstOrDefault(n => IsMatch(n.Current));
 
 					if (found != null)
                     {
 						matched = true;
-						cursor2 = found;
+						elementCursor = found;
 					}
 				}
 
 				if (matched == true)
 				{
-					XElement value = cursor2.Current;
+					XElement value = elementCursor.Current;
 
 					// The cursor advances past the matched element, to its next sibling.
-					cursor2.MoveToNextSibling();
+					elementCursor.MoveToNextSibling();
 
-					return new ParsedResult<XElement, XElement>(value, cursor2);
+					return new ParsedResult<XElement, XElement>(value, elementCursor);
 				}
 			}
 
