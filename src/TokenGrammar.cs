@@ -139,10 +139,10 @@ namespace Obledor.PEG
         /// Same left fold, but with no operator. Each later item is combined with the accumulated
         /// value using func.
         /// </summary>
-        public static IRule<TItem, Token> LeftAssociatedRange<TItem, TItem2>( 
+        public static IRule<TItem, Token> LeftAssociatedRange<TItem, TNextItem>( 
             IRule<TItem, Token> initialItemRule, 
-            IRule<TItem2, Token> itemRule, 
-            Func<TItem, TItem2, TItem> func, 
+            IRule<TNextItem, Token> itemRule, 
+            Func<TItem, TNextItem, TItem> func, 
             bool allowSingleItem = true )
         {
             return from left in initialItemRule

@@ -97,15 +97,15 @@ public class BinaryInfixOperatorHierachy<T> : IRule<T, Token> where T : class
             while ( true ) {
                 // Matching runs on a clone, so a trailing operator with no operand after it is
                 // left unconsumed.
-                var backupCursor = cursor.Clone();
+                var trialCursor = cursor.Clone();
 
                 // match and get the next operator
-                if ( !_TryMatchAndAdvance(backupCursor, operatorLiterals, skipSkippableTokens: true, out var currentOperatorToken) ) {
+                if ( !_TryMatchAndAdvance(trialCursor, operatorLiterals, skipSkippableTokens: true, out var currentOperatorToken) ) {
                     break;
                 }
 
                 // match the next operand 
-                var operand = TerminalRule.Parse(backupCursor);
+                var operand = TerminalRule.Parse(trialCursor);
                 if ( !operand.Success ) {
                     break;
                 }

@@ -23,13 +23,13 @@ namespace Obledor.PEG.Rules
 
             var errorMessages = new ErrorMessageList<TCursor>();
 
-            var it = 0;
+            var index = 0;
             IResult<T, TCursor> result;
             do
             {
                 result = IsStrict 
-                    ? Rules[it].Parse(cursor.Clone()) 
-                    : Rules[it].ParseNonStrict(cursor, Traversal ?? SiblingsTraversal.Instance);
+                    ? Rules[index].Parse(cursor.Clone()) 
+                    : Rules[index].ParseNonStrict(cursor, Traversal ?? SiblingsTraversal.Instance);
                 
                 if (!result.Success && result.ErrorMessages != null)
                     errorMessages.AddRange(result.ErrorMessages);
@@ -37,7 +37,7 @@ namespace Obledor.PEG.Rules
                 if (result.Success)
                     break;
 
-            } while (++it < Rules.Count);
+            } while (++index < Rules.Count);
 
             // The messages from earlier failed alternatives are kept even when a later one
             // succeeds.

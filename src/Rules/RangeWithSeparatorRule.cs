@@ -30,7 +30,7 @@ namespace Obledor.PEG.Rules
         public IResult<List<TElem>, TCursor> Parse(ICursor<TCursor> cursor)
         {
             DebuggerHelper.Visit();
-            var start = cursor;
+            var end = cursor;
             var testCursor = cursor.Clone();
             IResult<TElem, TCursor>? itemResult;
             IResult<TSeparator, TCursor> separatorResult = null;
@@ -47,9 +47,9 @@ namespace Obledor.PEG.Rules
                                 $"RangeRule encountered a potential infinite loop at token #{testCursor.Position}.", this, testCursor);
                     values.Add(itemResult.Value);
                     testCursor = itemResult.Cursor;
-                    // `start` records the end of the last accepted item, and that is the cursor
+                    // `end` records the end of the last accepted item, and that is the cursor
                     // returned on success.
-                    start = testCursor;
+                    end = testCursor;
                     separatorResult = IsStrict 
                         ? separatorRule.Parse(testCursor)
                         : separatorRule.ParseNonStrict(testCursor, Traversal ?? SiblingsTraversal.Instance);
@@ -63,7 +63,7 @@ namespace Obledor.PEG.Rules
             var errorMessages = (separatorResult != null && separatorResult.Success ? null : separatorResult?.ErrorMessages) ?? itemResult?.ErrorMessages;
 
             return values.Count >= min 
-                ? new ParsedResult<List<TElem>, TCursor>(values, start, errorMessages) 
+                ? new ParsedResult<List<TElem>, TCursor>(values, end, errorMessages) 
                 : new ErrorResult<List<TElem>, TCursor>(cursor, errorMessages);
         }
     }

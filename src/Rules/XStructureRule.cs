@@ -170,12 +170,12 @@ namespace Obledor.PEG.Rules
 			return true;
 		}
 
-		private bool MatchAttributesAndText(XElement a, XElement b)
+		private bool MatchAttributesAndText(XElement pattern, XElement element)
         {
 			// every pattern attribute has the same value on the element, and pattern text equals the element's own text
-			var text = string.Concat(a.Nodes().OfType<XText>().Select(n => n.Value));
-			return a.Attributes().All(n => b.Attribute(n.Name)?.Value == n.Value)
-				&& (text.Length == 0 || text == string.Concat(b.Nodes().OfType<XText>().Select(n => n.Value)));
+			var text = string.Concat(pattern.Nodes().OfType<XText>().Select(n => n.Value));
+			return pattern.Attributes().All(n => element.Attribute(n.Name)?.Value == n.Value)
+				&& (text.Length == 0 || text == string.Concat(element.Nodes().OfType<XText>().Select(n => n.Value)));
         }
     }
 }
