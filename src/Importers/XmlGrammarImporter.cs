@@ -519,7 +519,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 	
 	private IRule<XResultUnion, TCursor> BuildMatchRuleRule(XElement source)
 	{
-		var name = (source.Attribute("name"))?.Value;
+		var name = source.Attribute("name")?.Value;
 		var result = RulesList.FirstOrDefault(n => n.Name == name);
 		
 		if(result == null)
@@ -733,14 +733,14 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		
 		if(cursorType == typeof(Token))
 		{
-			var typeName    = (element.Attribute("name"))?.Value;
+			var typeName    = element.Attribute("name")?.Value;
 			
 			// When name refers to a declared token type, that type is matched. Otherwise the
 			// literal value is matched. autoskip is on unless it is set to "false".
 			var type        = typeName == null ? null : TokenTypes.FirstOrDefault(n => n.Name == typeName);
-			var value       = (element.Attribute("value"))?.Value;
-			var skippable   = (element.Attribute("autoskip"))?.Value != "false";
-			var ignoreCase  = (element.Attribute("ignorecase"))?.Value == "true";
+			var value       = element.Attribute("value")?.Value;
+			var skippable   = element.Attribute("autoskip")?.Value != "false";
+			var ignoreCase  = element.Attribute("ignorecase")?.Value == "true";
 			
 			return (type == null ? new TokenRule(value, ignoreCase, skippable)
 						: new TokenRule(type, skippable))
@@ -749,7 +749,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 		}
 		else if(cursorType == typeof(XElement))
 		{
-			var selector    = (element.Attribute("value"))?.Value;
+			var selector    = element.Attribute("value")?.Value;
 			IRule<XResultUnion, XElement>?    childRule = null;
 			// An XML terminal with children matches the element and then applies a select built
 			// from those children to it.
@@ -782,8 +782,8 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 	{
 		// <matchterminalattribute name="attribute name" value="value to match"/>
 		
-		var name  = (match.Attribute("name"))?.Value;
-		var value = (match.Attribute("value"))?.Value;
+		var name  = match.Attribute("name")?.Value;
+		var value = match.Attribute("value")?.Value;
 		
 		return new XParentAttributeRule(name, value)
 					.Select(n => new XResultUnion(n))
@@ -792,7 +792,7 @@ public class XmlGrammarImporter<TCursor> : IRuleSet<XResultUnion, TCursor>, IRul
 	
 	private IRule<XResultUnion, TCursor> BuildMatchTerminalContentRule(XElement match)
 	{
-		var value = (match.Attribute("value"))?.Value;
+		var value = match.Attribute("value")?.Value;
 		
 		return new XParentValueRule(value)
 					.Select(n => new XResultUnion(new Token() {
